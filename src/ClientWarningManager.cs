@@ -154,7 +154,7 @@ namespace NetDataLib
         private static Lleap.Common.Logger.Models.Configuration GetLoggerConfiguration()
         {
             // Get appsettings
-            var appSettings = ConfigurationManager.AppSettings;
+            var appSettings = new System.Collections.Specialized.NameValueCollection(ConfigurationManager.AppSettings);
 
             // Get baseFolder
             var baseFolders = new ConfigStore(null).Build<IBaseFolders>();

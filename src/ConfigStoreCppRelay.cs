@@ -1,5 +1,6 @@
 using System.Linq;
 using Lleap.Common.Configs;
+using SharedConfigurations = Lleap.Common.Configs.SharedConfigurations;
 
 namespace NetDataLib
 {

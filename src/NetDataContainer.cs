@@ -391,16 +391,12 @@ namespace NetDataLib
             tDataPacket.mJobData.mSendCounter = tBinReader.ReadInt32();
             tDataPacket.mJobData.mJobsTotalCounter = tBinReader.ReadInt32();
 
-            if (null != aPacketVersion)
+            // The Int64 timestamp, which SetDataPacket always writes, is read for a null version
+            // and for versions above 2.2, such as 2.3 and 3.0. Versions 2.2 and lower, such as
+            // 1.9, read the older layout without it.
+            if (null == aPacketVersion || 2 < aPacketVersion.Major || (2 == aPacketVersion.Major && 2 < aPacketVersion.Minor))
             {
-                // The Int64 timestamp is read only for versions above 2.2. Versions 2.3 and 3.0
-                // read it, while 2.2, 1.9 and null do not. SetDataPacket always writes it, so its
-                // output must be read with such a version, or every later field is read 8 bytes
-                // early.
-                if (2 < aPacketVersion.Major || (2 == aPacketVersion.Major && 2 < aPacketVersion.Minor))
-                {
-                    tDataPacket.mJobData.mTimeOfLastSend = tBinReader.ReadInt64();
-                }
+                tDataPacket.mJobData.mTimeOfLastSend = tBinReader.ReadInt64();
             }
 
             tDataPacket.mContentsData = new ContentsData();

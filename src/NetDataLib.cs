@@ -11,8 +11,6 @@ using NetCommonLib;
 
 using ProtoBuf;
 
-using Telravio.Common.Logger;
-
 ///////////////////////////////////////////////////////////////////////////////
 // NetDataLib.cs
 // description: 데이터합 라이브러리
