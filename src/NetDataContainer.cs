@@ -490,7 +490,7 @@ namespace NetDataLib
             Info
         }
         
-        private static System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
+        private static System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
         
         public static void Info(string txt)
         {
