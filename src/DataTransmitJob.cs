@@ -251,7 +251,7 @@ namespace NetDataLib
             }
 
             // This returns -1 when there are no receives or only one receive time. Otherwise it is
-            // the span divided by the count; 10 receives over 900 ms gives 90.
+            // the span divided by the intervals between receives; 10 receives over 900 ms gives 100.
             long lDeltaTicks = mLastReceiveTick - mFirstReceiveTick;
 
             if (lDeltaTicks == 0)
@@ -259,7 +259,7 @@ namespace NetDataLib
                 return -1;
             }
 
-            return lDeltaTicks / mJobData.mReceiveCounter;
+            return lDeltaTicks / (mJobData.mReceiveCounter - 1);
         }
 
 	    public FormatterType GetFormatterType()

@@ -275,13 +275,13 @@ namespace NetDataLib
       {
         get
         {
-          if (updates == 0)
+          if (updates < 2)
           {
             return 0;
           }
-          // Span from the first to the last accepted change divided by the update count. Updates
-          // at 0, 100 and 200 ms give 200 / 3 ≈ 66.7 ms, and a single update gives 0.
-          return ((lastParameterChange - firstParameterChange).TotalMilliseconds) / updates;
+          // Span from the first to the last accepted change divided by the intervals between
+          // updates. Updates at 0, 100 and 200 ms give 200 / 2 = 100 ms, and a single update gives 0.
+          return ((lastParameterChange - firstParameterChange).TotalMilliseconds) / (updates - 1);
         }
       }
 
