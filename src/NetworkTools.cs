@@ -552,9 +552,10 @@ namespace NetDataLib
         }
 
         // this is the only point where we actually wait for the connection to succeed - we return the result of the test here
-        if (!socket.Poll(timeout * 1000, SelectMode.SelectWrite))
+        if (!socket.Poll(timeout * 1000, SelectMode.SelectWrite) || socket.Poll(0, SelectMode.SelectError))
         {
-          // Reached when the socket did not become writable in time. Poll takes microseconds,
+          // Reached when the socket did not become writable in time, or when the connect was
+          // refused, which some stacks report as writable with an error. Poll takes microseconds,
           // hence timeout * 1000, so 500 ms waits 500000 µs.
           socket.Close();
           return false;
