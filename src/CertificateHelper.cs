@@ -150,8 +150,8 @@ namespace NetDataLib
                 new X509KeyUsageExtension(X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.KeyCertSign, false)
                 );
 
-            // Valid from now for ten years.
-            return request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddYears(10));
+            // Valid from now for validDays days.
+            return request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(validDays));
         }
 
 
