@@ -3,7 +3,7 @@
 // the framework type (warning CS0436). It makes RSA keys only, in memory.
 namespace System.Security.Cryptography
 {
-    internal sealed class CngKey : IDisposable
+    internal sealed class CngKey
     {
         private CngKey(RSA aRsa)
         {
@@ -33,11 +33,6 @@ namespace System.Security.Cryptography
                 }
             }
             return new CngKey(new RSACryptoServiceProvider(tKeySize));
-        }
-
-        public void Dispose()
-        {
-            Rsa.Dispose();
         }
     }
 }

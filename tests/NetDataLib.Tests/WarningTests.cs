@@ -14,6 +14,7 @@ namespace NetDataLib.Tests
     public class WarningTests
     {
         private readonly List<ExceptionData> mWritten = new List<ExceptionData>();
+        private readonly List<Exception> mExceptions = new List<Exception>();
         private readonly List<ClientWarningManager.WarningEventArgs> mShown = new List<ClientWarningManager.WarningEventArgs>();
 
         internal static string ReadLog()
@@ -31,7 +32,7 @@ namespace NetDataLib.Tests
         private ClientWarningManager Client(bool aConnected)
         {
             ClientWarningManager tManager = ClientWarningManager.get();
-            tManager.initialize(false, null, mWritten.Add);
+            tManager.initialize(false, mExceptions.Add, mWritten.Add);
             if (aConnected)
             {
                 ExceptionHandlingClient.sGet().ReportNetworkConnected();
@@ -76,6 +77,7 @@ namespace NetDataLib.Tests
                 Assert.Equal(2, mShown.Count);
                 Assert.Equal(ExceptionData.prio_enum.ERROR, mShown[1].Prio);
                 Assert.Contains("(Boom)", mShown[1].Text);
+                Assert.Equal("Boom", Assert.Single(mExceptions).Message);
             }
             finally
             {
