@@ -9,7 +9,7 @@ namespace NetDataLib
     {
         /// <summary>
         /// Orders packets by the sender's process-wide send counter. Null packets sort before all
-        /// others.
+        /// others, then packets without job data.
         /// </summary>
         private class PacketComparer : System.Collections.Generic.IComparer<DataPacket> 
         {
@@ -34,7 +34,7 @@ namespace NetDataLib
                     }
                     else    // y is not null
                     {
-                        return x.mJobData.mJobsTotalCounter.CompareTo(y.mJobData.mJobsTotalCounter);
+                        return (x.mJobData?.mJobsTotalCounter ?? 0).CompareTo(y.mJobData?.mJobsTotalCounter ?? 0);
                     }
                 }
             }

@@ -156,10 +156,13 @@ namespace NetDataLib.Tests
 
             tJob.Receive(Packet(2, 12));
             tJob.Receive(Packet(0, 10));
+            tJob.Receive(new DataPacket { mContentsData = Contents("no job data") });
             tJob.Receive(Packet(1, 11));
             Assert.Empty(mProcessed);
             tJob.ProcessBufferedData();
 
+            Assert.Null(mProcessed[0].mJobData);
+            mProcessed.RemoveAt(0);
             Assert.Equal(new long[] { 0, 1, 2 }, ProcessedCounters());
             Assert.Empty(mLossNotified);
         }
