@@ -40,7 +40,8 @@ namespace NetDataLib
   class PingOperationComparer : IComparer<PingOperation>
   {
     /// <summary>
-    /// Nulls sort first, then the rest in ascending mAccumulatedPing order.
+    /// Nulls sort first, then the rest in ascending mAccumulatedPing order, with hosts that never
+    /// answered (still -1) last.
     /// </summary>
     public int Compare(PingOperation x, PingOperation y)
     {
@@ -63,7 +64,11 @@ namespace NetDataLib
         }
         else
         {
-          int retval = x.mAccumulatedPing.CompareTo(y.mAccumulatedPing);
+          int retval = (x.mAccumulatedPing < 0).CompareTo(y.mAccumulatedPing < 0);
+          if (retval == 0)
+          {
+            retval = x.mAccumulatedPing.CompareTo(y.mAccumulatedPing);
+          }
           return retval;
         }
       }
@@ -85,7 +90,7 @@ namespace NetDataLib
     /// </summary>
     private int mPingTimeout = 4000;
     public bool mPingDone;
-    private int mNumberOfPings = 16;
+    private int mNumberOfPings = 8;
     PingOperationComparer mPingOperationComparer;
 
     /// <summary>
@@ -149,8 +154,8 @@ namespace NetDataLib
         host = host.Substring(0 , host.IndexOf("/"));
       }
 
-      // strip of the port at the end (ipv6?)
-      if (host.Contains(":"))
+      // strip of the port at the end; an IPv6 address, with more than one colon, is kept whole
+      if (host.Contains(":") && host.IndexOf(":") == host.LastIndexOf(":"))
       {
         host = host.Substring(0, host.IndexOf(":"));
       }
@@ -167,9 +172,9 @@ namespace NetDataLib
     /// </summary>
     public void run()
     {
-      // At most eight rounds. Each round pings all hosts and waits for every reply or for
-      // mPingTimeout + 20 ms.
-      int loopCount = 8;
+      // At most mNumberOfPings rounds, eight unless the numberOfPings setting says otherwise. Each
+      // round pings all hosts and waits for every reply or for mPingTimeout + 20 ms.
+      int loopCount = mNumberOfPings;
       while (loopCount > 0)
       {
         // The lock is held while sending, so completion callbacks, which take the same lock, wait
@@ -178,9 +183,10 @@ namespace NetDataLib
         {
           foreach (PingOperation operation in pingOperations)
           {
+            Ping pingSender = null;
             try
             {
-              Ping pingSender = new Ping();
+              pingSender = new Ping();
               pingSender.PingCompleted += new PingCompletedEventHandler(this.PingCompletedCallback);
               pingSender.SendAsync(operation.mHost,
                             // Number of milliseconds if no response.
@@ -191,6 +197,8 @@ namespace NetDataLib
             catch(Exception e)
             {
               ClientWarningManager.get().reportException(e,"Ping exception");
+              // No completion callback runs for this send, so its Ping is released here.
+              pingSender?.Dispose();
               // A send that throws counts as done with the timeout value, so the round can still
               // complete.
               operation.mPing = mPingTimeout;
@@ -223,8 +231,12 @@ namespace NetDataLib
         }
       }
 
-      // Sorted once after the last round. mPingDone tells other threads the order is final.
-      pingOperations.Sort(mPingOperationComparer);
+      // Sorted once after the last round, under the lock that add and the callbacks take.
+      // mPingDone tells other threads the order is final.
+      lock (this.pingOperations)
+      {
+        pingOperations.Sort(mPingOperationComparer);
+      }
       mPingDone = true;
     }
 

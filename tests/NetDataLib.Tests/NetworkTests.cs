@@ -113,8 +113,10 @@ namespace NetDataLib.Tests
         {
             var tPing = new PingThread();
             tPing.add("udp://127.0.0.3:5000/path", null);
+            // Mono pings no IPv6 address, so ::1 never answers here.
+            tPing.add("::1", null);
             tPing.add("127.0.0.2", IPAddress.Loopback);
-            Assert.Equal(new[] { "127.0.0.3", "127.0.0.2" }, tPing.pingOperations.Select(aOperation => aOperation.mHost).ToArray());
+            Assert.Equal(new[] { "127.0.0.3", "::1", "127.0.0.2" }, tPing.pingOperations.Select(aOperation => aOperation.mHost).ToArray());
 
             tPing.Start();
             for (int tWait = 0; tWait < 300 && !tPing.mPingDone; tWait++)
@@ -123,8 +125,9 @@ namespace NetDataLib.Tests
             }
 
             Assert.True(tPing.mPingDone);
-            Assert.All(tPing.pingOperations, aOperation => Assert.InRange(aOperation.mPing, 0, 1000));
+            Assert.All(tPing.pingOperations.Take(2), aOperation => Assert.InRange(aOperation.mPing, 0, 1000));
             Assert.True(tPing.pingOperations[0].mAccumulatedPing <= tPing.pingOperations[1].mAccumulatedPing);
+            Assert.Equal("::1", tPing.pingOperations[2].mHost);
 
             var tAborted = new PingThread();
             tAborted.add("127.0.0.2", null);
