@@ -392,14 +392,15 @@ namespace NetDataLib
       uint mas = ToInt(mask);
       IPAddress suggestion = IPAddress.Any;
       uint intSuggestion;
-      // keep assigning random address in this low class till we find a unique one
+      // keep assigning random address in this low class till we find a unique one that is not
+      // the subnet's network address (all host bits zero)
       do
       {
         // Random.Next is never negative, so bit 31 is always 0. In ToInt's layout that is the top
         // bit of the last octet, so with a /24 mask the suggested last octet is always 0–127.
         uint n = (uint)r.Next();
         intSuggestion = (card & mas) | (n & ~mas);
-      } while (intSuggestion == card);
+      } while (intSuggestion == card || intSuggestion == (card & mas));
 
       // convert to IPAddress
       suggestion = new IPAddress((long)intSuggestion);
@@ -457,7 +458,10 @@ namespace NetDataLib
           
           try
           {
-            reply = new Ping( ).Send(address, timeout);
+            using (Ping ping = new Ping( ))
+            {
+              reply = ping.Send(address, timeout);
+            }
             sw.Stop( );
 
             if (reply.Status == IPStatus.Success)
