@@ -89,8 +89,9 @@ namespace NetDataLib
                 theQueue.Enqueue(new WriteableData(timeStamp - logFileCreateTime, aData));
 
                 // workerRunning is set under the queue lock so only one worker is queued at a
-                // time. The worker clears it only after seeing an empty queue, and an entry added
-                // in between starts a new worker.
+                // time. The worker clears it under the same lock when it sees an empty queue, and
+                // an entry added after that starts a new worker. Worker called directly from Flush
+                // clears it too, even while a pool worker is still running.
                 if (!workerRunning)
                 {
                     workerRunning = true;
@@ -245,7 +246,7 @@ namespace NetDataLib
             }
         }
 
-        private void EnsureWriteText(string path, string text)
+        private void EnsureWriteText(string text)
         {
             bool errors = false;
             // Up to 10 attempts, sleeping 10 ms after the first two and 100 ms after the rest,
@@ -256,7 +257,9 @@ namespace NetDataLib
                 {
                     try
                     {
-                        File.AppendAllText(path, text);
+                        // The path is built under writeLock, so a rename in SetAdjustedTime
+                        // cannot leave this append on the old file name.
+                        File.AppendAllText(Path.Combine(logFolder, fileName + ".txt"), text);
                         if (errors)
                         {
                             DebugOutput("ClientWarningWriter. Succeeded writing to file after error");
@@ -388,10 +391,9 @@ namespace NetDataLib
 
             logString += Environment.NewLine;
 
-            string logFilePath = Path.Combine(logFolder, fileName + ".txt");
             try
             {
-                EnsureWriteText(logFilePath, logString);
+                EnsureWriteText(logString);
             }
             catch (Exception e)
             {
@@ -448,9 +450,13 @@ namespace NetDataLib
                     {
                         dbData = theQueue.Dequeue();
                     }
-                    // isWorking is computed from the count after the dequeue, so the loop ends as
-                    // soon as the last item is taken, and that item is still written below.
-                    isWorking = theQueue.Count > 0;
+                    else
+                    {
+                        // The flag is cleared under the queue lock once the queue is seen empty,
+                        // so an entry added after this starts a new worker.
+                        isWorking = false;
+                        workerRunning = false;
+                    }
                 }
 
                 if (dbData != null)
@@ -458,9 +464,6 @@ namespace NetDataLib
                     WriteData(dbData);
                 }
             }
-            // This is set even when Worker is called directly from Flush, which can clear the flag
-            // while a pool worker is still running.
-            workerRunning = false;
         }
 
         long GetDirectorySize()
@@ -517,10 +520,9 @@ namespace NetDataLib
                 }
             }
 
-            // FileInfo.Name includes ".txt" while fileName does not, so this comparison does not
-            // match the current log file by name; the creation-time ordering is what normally
-            // keeps the newest file from being chosen.
-            if (oldestFile != null && !oldestFile.Name.Equals(fileName))
+            // FileInfo.Name includes ".txt" while fileName does not, so the extension is added to
+            // keep the current log file from being deleted.
+            if (oldestFile != null && !oldestFile.Name.Equals(fileName + ".txt"))
             {
                 try
                 {
