@@ -13,6 +13,7 @@ namespace NetDataLib.Client
 		/// 클래스의 유일한 static 인스턴스
 		/// </summary>
 		private static ExceptionHandlingClient sThis;
+		private static readonly object sLock = new object();
 		/// <summary>
 		/// Defaults to false, so IsConnected reports true until a network exception has been
 		/// reported.
@@ -27,11 +28,13 @@ namespace NetDataLib.Client
 		/// <returns>ExceptionHandling의 singleton instance</returns>
 		public static ExceptionHandlingClient sGet()
 		{
-			// The null check is not locked, so two threads calling this together at first use can
-			// each create an instance and one of them is lost.
-			if (sThis == null)
+			// Locked, so two threads calling this together at first use get the same instance.
+			lock (sLock)
 			{
-				sThis = new ExceptionHandlingClient();
+				if (sThis == null)
+				{
+					sThis = new ExceptionHandlingClient();
+				}
 			}
 
 			return sThis;

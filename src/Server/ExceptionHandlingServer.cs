@@ -13,6 +13,7 @@ namespace NetDataLib.Server
 		/// 클래스의 유일한 static 인스턴스
 		/// </summary>
 		private static ExceptionHandlingServer sThis;
+		private static readonly object sLock = new object();
 		#endregion
 		
 		#region		// Static Method
@@ -22,10 +23,13 @@ namespace NetDataLib.Server
 		/// <returns>ExceptionHandling의 singleton instance</returns>
 		public static ExceptionHandlingServer sGet()
 		{
-			// Lazy creation with no lock; concurrent first calls may each construct an instance.
-			if (sThis == null)
+			// Lazy creation under a lock, so concurrent first calls get the same instance.
+			lock (sLock)
 			{
-				sThis = new ExceptionHandlingServer();
+				if (sThis == null)
+				{
+					sThis = new ExceptionHandlingServer();
+				}
 			}
 
 			return sThis;
