@@ -163,9 +163,7 @@ namespace NetDataLib
             appSettings["Logger:LogLocation"] = baseFolders.LogFolder;
 
             // create or get the logger configuration
-            Lleap.Common.Logger.Models.Configuration loggerConfiguration = new Lleap.Common.Logger.Models.Configuration(appSettings);
-
-            return loggerConfiguration;
+            return new Lleap.Common.Logger.Models.Configuration(appSettings);
         }
 
         /// <summary>
@@ -535,7 +533,7 @@ namespace NetDataLib
             // IDs are zero-padded to six digits: 1200 looks up "MSG_001200_TITLE" and 100103 looks
             // up "MSG_100103_TITLE". This lookup uses the calling thread's UI culture, not the
             // stored culture.
-            lTitle = resourceManager.GetString("MSG_" + String.Format("{0:D6}", (int)lWarningID) + "_TITLE");
+            lTitle = resourceManager.GetString("MSG_" + String.Format("{0:D6}", lWarningID) + "_TITLE");
 
             //Build unique id to specify errors uniquely for the diff with the automated screenshot comparison.
             string uniqueId = string.Format("{0}:{1}", lWarningID, lTitle);

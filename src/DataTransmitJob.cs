@@ -879,7 +879,7 @@ namespace NetDataLib
             // Converts the timestamp to milliseconds by dividing by ticks per millisecond. With a
             // Frequency of 10,000,000, the divisor is 10,000, so a timestamp of 50,000,000 becomes
             // 5,000 ms.
-            return (long)((System.Diagnostics.Stopwatch.GetTimestamp()) / (System.Diagnostics.Stopwatch.Frequency / 1000));
+            return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
         }
     }
 }

@@ -359,7 +359,7 @@ namespace NetDataLib
             tBinWriter.Write((Int16)packet.mContentsData.mLayoutKind);
             // GetBinary decodes the contents, so Base64 contents travel as raw bytes.
             Byte[] tData = packet.mContentsData.GetBinary();
-            tBinWriter.Write((Int32)tData.Length);
+            tBinWriter.Write(tData.Length);
             tBinWriter.Write(tData);
             tBinWriter.Close();
             // windows-1252 uses one byte per char, so the string without Base64 has one char per
@@ -539,8 +539,7 @@ namespace NetDataLib
         private static void WriteRaw(LogLevel level, string txt)
         {
 			// Lines read "Startup.Log [<elapsed ms> Info] text".
-			string tmp = String.Format("Startup.Log [{0} {1}] {2}", watch.ElapsedMilliseconds, level.ToString(), txt);
-			ClientWarningManager.get().addDataToLocalLog(tmp);
+			ClientWarningManager.get().addDataToLocalLog(String.Format("Startup.Log [{0} {1}] {2}", watch.ElapsedMilliseconds, level.ToString(), txt));
         }
     };
 }

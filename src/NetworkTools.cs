@@ -21,11 +21,7 @@ namespace NetDataLib
     public static Boolean IsSameSubNet(IPAddress ip1, IPAddress ip2, IPAddress mask)
     {
       uint m = ToInt(mask);
-      uint nm1 = ToInt(ip1);
-      uint nm2 = ToInt(ip2);
-      uint nip1 = nm1 & m;
-      uint nip2 = nm2 & m;
-      return nip1 == nip2;
+      return (ToInt(ip1) & m) == (ToInt(ip2) & m);
     }
 
     /// <summary>
@@ -390,7 +386,6 @@ namespace NetDataLib
       Random r = new Random();
       uint card = ToInt(address);
       uint mas = ToInt(mask);
-      IPAddress suggestion = IPAddress.Any;
       uint intSuggestion;
       // keep assigning random address in this low class till we find a unique one that is not
       // the subnet's network address (all host bits zero)
@@ -403,9 +398,7 @@ namespace NetDataLib
       } while (intSuggestion == card || intSuggestion == (card & mas));
 
       // convert to IPAddress
-      suggestion = new IPAddress((long)intSuggestion);
-
-      return suggestion;
+      return new IPAddress(intSuggestion);
     }
 
     /// <summary>
@@ -466,7 +459,7 @@ namespace NetDataLib
 
             if (reply.Status == IPStatus.Success)
             {
-              Log.Info("Ping returned from {0} at time {1} ms, with status {2}", address, (int)reply.RoundtripTime, reply.Status.ToString());
+              Log.Info("Ping returned from {0} at time {1} ms, with status {2}", address, reply.RoundtripTime, reply.Status.ToString());
 
               // found a faster response, save it
               lock (ev)
@@ -495,7 +488,7 @@ namespace NetDataLib
           {
             sw.Stop( );
 
-            Log.Info("Ping to {0} failed after {1} ms, with exception {2}, ", address, (int)sw.ElapsedMilliseconds, e.ToString());
+            Log.Info("Ping to {0} failed after {1} ms, with exception {2}, ", address, sw.ElapsedMilliseconds, e.ToString());
           }
           finally
           {

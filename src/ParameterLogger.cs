@@ -315,9 +315,7 @@ namespace NetDataLib
 
         // On the first call lastParameterChange is DateTime.MinValue, so the gap is huge and the
         // update is never skipped.
-        DateTime lastChange = this.lastParameterChange;
-        DateTime now = DateTime.Now;
-        TimeSpan sinceLastUpdate = now - lastChange;
+        TimeSpan sinceLastUpdate = DateTime.Now - lastParameterChange;
         // Updates within 50 ms of the last accepted one are dropped entirely, leaving value,
         // counters and lists unchanged. The next gap is still measured from that earlier update.
         if (sinceLastUpdate < new TimeSpan(0, 0, 0, 0, minimumTimeForChangeMs))
@@ -328,7 +326,7 @@ namespace NetDataLib
 
         value = aValue;
 
-        // Read again from the clock, so it can be slightly later than the now used for the gap
+        // Read again from the clock, so it can be slightly later than the time used for the gap
         // above.
         lastParameterChange = DateTime.Now;
 

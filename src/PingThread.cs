@@ -312,9 +312,7 @@ namespace NetDataLib
       
       // Cancelled or failed pings still go through DoPingCompleted so the round can finish; a null
       // reply there counts as a timeout.
-      PingReply reply = e.Reply;
-      PingOperation host = (PingOperation)e.UserState;
-      DoPingCompleted(host,reply);
+      DoPingCompleted((PingOperation)e.UserState, e.Reply);
 
       // Each send uses its own Ping, which is released here once handled.
       try

@@ -13,8 +13,7 @@ namespace NetDataLib
 		{
 			var ms = new MemoryStream();
 			Serializer.Serialize(ms, simPacket);
-			var bytes = ms.ToArray();
-			return bytes;
+			return ms.ToArray();
 		}
 	}
 }
