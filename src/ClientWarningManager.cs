@@ -629,7 +629,7 @@ namespace NetDataLib
             // Always uses the title of ID 3 (WARNING_TRACE), whatever prio is. The log line
             // carries aMsg without the prefix, while the callback data carries it with msgPrefix.
             // No event is raised and nothing is sent.
-            int lWarningID = 3;   // For trace
+            int lWarningID = (int)warning_enum.WARNING_TRACE;
             lTitle = resourceManager.GetString("MSG_" + String.Format("{0:D6}", lWarningID) + "_TITLE");
 
             // Build unique id

@@ -542,7 +542,7 @@ namespace NetDataLib
       catch (SocketException e)
       {
         // this shouldn't happen
-        if (e.ErrorCode != 10035)
+        if (e.ErrorCode != (int)SocketError.WouldBlock)
         {
           socket.Close();
           return false;

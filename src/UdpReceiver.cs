@@ -30,7 +30,7 @@ namespace NetDataLib
 		/// <remarks>The connection is not guaranteed when using connectionless protocols such as UPD.</remarks>
 		public override Int32 Connect(Uri aUri)
 		{
-			return Connect(aUri,new System.Net.IPAddress(0));
+			return Connect(aUri,IPAddress.Any);
 		}
 
         /// <summary>
