@@ -319,11 +319,11 @@ namespace NetDataLib
 		/// Serializes AliveData to binary.
 		/// </summary>
 		/// <param name="aAliveData"></param>
-		/// <param name="mFormatterType"></param>
+		/// <param name="aFormatterType"></param>
 		/// <returns></returns>
-		public static byte[] SerializeAliveData(AliveData aAliveData, FormatterType mFormatterType)
+		public static byte[] SerializeAliveData(AliveData aAliveData, FormatterType aFormatterType)
 		{
-			if (mFormatterType == FormatterType.XML)
+			if (aFormatterType == FormatterType.XML)
 			{
 				lock (mXmlAliveDataFormatter)
 				{
@@ -344,7 +344,7 @@ namespace NetDataLib
 			}
 			else
 			{
-				Log.Info(string.Format("{0} SerializeAliveData: Unexpected Serialization formatter type: {1}", "DataSerialization", mFormatterType));
+				Log.Info(string.Format("{0} SerializeAliveData: Unexpected Serialization formatter type: {1}", "DataSerialization", aFormatterType));
 				return null;
 			}
 		}
@@ -378,17 +378,17 @@ namespace NetDataLib
 
 			//load formatter type from config each time (slow, but allows some sort of dynamic changes)
 			string formatter = ConfigurationManager.AppSettings["dataPacketFormatter"];
-			FormatterType mFormatterType;
+			FormatterType lFormatterType;
 			switch (formatter)
 			{
 				case "rawdatapacket":
-					mFormatterType = FormatterType.RAW_DATAPACKET;
+					lFormatterType = FormatterType.RAW_DATAPACKET;
 					break;
 				case "xml":
-					mFormatterType = FormatterType.XML;
+					lFormatterType = FormatterType.XML;
 					break;
 				default:
-					mFormatterType = FormatterType.XML;
+					lFormatterType = FormatterType.XML;
 					Log.Info("DataSerialization SerializePacket: Unexpected Serialization formatter type: " + formatter);
 					break;
 			}
@@ -397,14 +397,14 @@ namespace NetDataLib
 			{
 				// The header is written before the body so DeserializePacket can choose the
 				// formatter from the first two bytes.
-				int b1 = (int)mFormatterType / 256;
-				int b2 = (int)mFormatterType % 256;
+				int b1 = (int)lFormatterType / 256;
+				int b2 = (int)lFormatterType % 256;
 				ms.WriteByte((byte)b1);
 				ms.WriteByte((byte)b2);
 
 				try
 				{
-					switch (mFormatterType)
+					switch (lFormatterType)
 					{
 						case FormatterType.XML:
 							{

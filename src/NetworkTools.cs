@@ -384,8 +384,8 @@ namespace NetDataLib
       }
 
       Random r = new Random();
-      uint card = ToInt(address);
-      uint mas = ToInt(mask);
+      uint intAddress = ToInt(address);
+      uint intMask = ToInt(mask);
       uint intSuggestion;
       // keep assigning random address in this low class till we find a unique one that is not
       // the subnet's network address (all host bits zero)
@@ -394,8 +394,8 @@ namespace NetDataLib
         // Random.Next is never negative, so bit 31 is always 0. In ToInt's layout that is the top
         // bit of the last octet, so with a /24 mask the suggested last octet is always 0–127.
         uint n = (uint)r.Next();
-        intSuggestion = (card & mas) | (n & ~mas);
-      } while (intSuggestion == card || intSuggestion == (card & mas));
+        intSuggestion = (intAddress & intMask) | (n & ~intMask);
+      } while (intSuggestion == intAddress || intSuggestion == (intAddress & intMask));
 
       // convert to IPAddress
       return new IPAddress(intSuggestion);

@@ -67,11 +67,11 @@ namespace NetDataLib
                 mSocket.Bind(tEndPoint);
 
                 // The UDP socket is now bound and ready to send/receive.
-                bool mSuccess = true;
+                bool tSuccess = true;
                 // This stays true only if no interface threw while joining. It becomes
                 // mIsUsingAllNICs.
-                bool mAddMembershipForAtLeastOneSocket = true;
-                // Only pure multicast joins a group here. In every other mode mSuccess stays true
+                bool tAddMembershipForAtLeastOneSocket = true;
+                // Only pure multicast joins a group here. In every other mode tSuccess stays true
                 // and the bound socket is used as it is.
                 if (UseMulticastUDP && !UseDirectedUDP)
                 {
@@ -83,7 +83,7 @@ namespace NetDataLib
                     NAME: Local Area Connection* 12
                         ID: {261FEC09-964B-49D0-A921-D534CC8C6B69}
                         TYPE: Wireless80211
-                        OPERATIONAimSTATUS: Down
+                        OPERATIONAL STATUS: Down
 
                     NAME: Local Area Connection* 11
                         ID: {86BC0E95-A152-4385-B178-6C26AB4F9E08}
@@ -129,7 +129,7 @@ namespace NetDataLib
                      * that creates a problem.
                      * */
 
-                    mSuccess = false;
+                    tSuccess = false;
                     NetworkInterface[] tNetworkInterfaceList = NetworkInterface.GetAllNetworkInterfaces();
 
                     for (Int32 tIndex = 0; tIndex < tNetworkInterfaceList.Length; tIndex++)
@@ -173,22 +173,22 @@ namespace NetDataLib
 
                             // An interface that is up and multicast-capable but has no IPv4
                             // address also counts as success.
-                            mSuccess = true;
+                            tSuccess = true;
                         }
                         catch (SocketException tSE)
                         {
-                            // A failure on one interface is logged and the loop goes on. mSuccess
+                            // A failure on one interface is logged and the loop goes on. tSuccess
                             // keeps whatever earlier interfaces set.
                             ClientWarningManager.get().reportTrace("Unexpected error when calling SetSocketOption. Exception: " + tSE.Message);
 
-                            mAddMembershipForAtLeastOneSocket = false;
+                            tAddMembershipForAtLeastOneSocket = false;
                         }
                     }
                 }
 
                 System.Console.WriteLine("UDP receive socket bound: " + aUri.ToString());
 
-                mIsReadyToReceive = mSuccess;
+                mIsReadyToReceive = tSuccess;
 
                 if (mIsReadyToReceive)
                 {
@@ -203,7 +203,7 @@ namespace NetDataLib
                     mSocket.Close();
                 }
 
-                mIsUsingAllNICs = mAddMembershipForAtLeastOneSocket;
+                mIsUsingAllNICs = tAddMembershipForAtLeastOneSocket;
             }
             catch (Exception tE)
             {
